@@ -47,7 +47,8 @@ namespace Sellerix.HtmlExtensions.Tests
         [Fact]
         public void GetLinkWithBadges_LeavesOutNullAndZeroCounts()
         {
-            Assert.Equal("<a href=\"/o\" class=\"dropdown-item\">A </a>", "/o".GetLinkWithBadges("A", null, 0).ToString());
+            Assert.Equal("<a href=\"/o\" class=\"dropdown-item\">A </a>", "/o".GetLinkWithBadges("A", 0, 0).ToString());
+            Assert.Equal("<a href=\"/o\" class=\"dropdown-item\">A </a>", "/o".GetLinkWithBadges("A", null, null).ToString());
         }
 
         [Fact]
