@@ -259,13 +259,18 @@ namespace Sellerix.HtmlExtensions
             if (queue == null)
             {
                 // The queue is stored before it is filled, so later calls skip re-reading the
-                // query even when it held no ids.
+                // request even when it held no ids.
                 httpContext.Items[key] = queue = new Queue<string>();
 
-                // Reads the indexes posted back under "<collectionName>.index". If several values
+                // Reads the indexes posted back under "<collectionName>.index": from the form body
+                // when it holds them, as model binding does, else from the query. If several values
                 // share that key, ToString joins them with commas, so the Split below recovers
                 // each one. For example, "a,b" queues a then b.
-                var previouslyUsedIds = httpContext.Request.Query[collectionName + ".index"];
+                var request = httpContext.Request;
+                var indexKey = collectionName + ".index";
+                var previouslyUsedIds = request.HasFormContentType && request.Form.ContainsKey(indexKey)
+                    ? request.Form[indexKey]
+                    : request.Query[indexKey];
 
                 if (!string.IsNullOrEmpty(previouslyUsedIds))
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -27,10 +28,17 @@ namespace Sellerix.HtmlExtensions.Tests
         }
 
         // Builds the IHtmlHelper that the framework hands a view, writing to the given writer.
-        private static IHtmlHelper CreateHtml(string queryString, StringWriter writer)
+        private static IHtmlHelper CreateHtml(string queryString, StringWriter writer, string form = null)
         {
             var httpContext = new DefaultHttpContext { RequestServices = services };
             httpContext.Request.QueryString = new QueryString(queryString);
+
+            if (form != null)
+            {
+                httpContext.Request.ContentType = "application/x-www-form-urlencoded";
+                httpContext.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(form));
+            }
+
             var html = services.GetRequiredService<IHtmlHelper>();
             ((IViewContextAware)html).Contextualize(new ViewContext { HttpContext = httpContext, Writer = writer });
             return html;
@@ -51,11 +59,13 @@ namespace Sellerix.HtmlExtensions.Tests
             Assert.Equal("<a href=\"/o\" class=\"dropdown-item\">A </a>", "/o".GetLinkWithBadges("A", null, null).ToString());
         }
 
-        [Fact]
-        public void BeginCollectionItem_ReusesQueryIndexesInOrderThenNewGuids()
+        [Theory]
+        [InlineData("?Items.index=a&Items.index=b", null)]
+        [InlineData("?Items.index=x", "Items.index=a&Items.index=b")]
+        public void BeginCollectionItem_ReusesPostedIndexesInOrderThenNewGuids(string queryString, string form)
         {
             var writer = new StringWriter();
-            var html = CreateHtml("?Items.index=a&Items.index=b", writer);
+            var html = CreateHtml(queryString, writer, form);
             var prefixes = new string[3];
 
             for (var i = 0; i < 3; i++)
