@@ -24,20 +24,20 @@ namespace Sellerix.HtmlExtensions
         /// </summary>
         public static HtmlString GetLinkWithBadges(this String url, String linkName, int? danger = 0, int? success = 0)
         {
-            string @class = string.Empty;
+            string badges = string.Empty;
 
             if (danger > 0)
             {
-                @class += $"<span class=\"badge badge-pill badge-danger\">{danger}</span>";
+                badges += $"<span class=\"badge badge-pill badge-danger\">{danger}</span>";
             }
 
             if (success > 0)
             {
-                @class += $"<span class=\"badge badge-pill badge-success\">{success}</span>";
+                badges += $"<span class=\"badge badge-pill badge-success\">{success}</span>";
             }
 
             // The URL and link text are HTML-encoded. The badge markup is inserted as it is.
-            return new HtmlString("<a href=\""+WebUtility.HtmlEncode(url)+"\" class=\"dropdown-item\">" + WebUtility.HtmlEncode(linkName) + " " + @class + "</a>");
+            return new HtmlString("<a href=\""+WebUtility.HtmlEncode(url)+"\" class=\"dropdown-item\">" + WebUtility.HtmlEncode(linkName) + " " + badges + "</a>");
         }
 
         public static IDisposable BeginCollectionItem(this IHtmlHelper html, string collectionName)
