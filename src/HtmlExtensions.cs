@@ -174,7 +174,7 @@ namespace Sellerix.HtmlExtensions
             return new HtmlString(href.DetailsLink(name));
         }
 
-        public static HtmlString ActionDetails(this string href, string name = "Details")
+        public static HtmlString ActionDetails(this string href, string name = DefaultDetailsName)
         {
             return new HtmlString(href.Details(name));
         }
@@ -211,7 +211,7 @@ namespace Sellerix.HtmlExtensions
             return "<a class=\"btn btn-sm btn-warning\" href=\"" + WebUtility.HtmlEncode(href) + "\" title=\"Edit\"><i class=\"material-icons\">edit</i></a>";
         }
 
-        private static string Delete(this string href, string title = "Delete")
+        private static string Delete(this string href, string title = DefaultDeleteTitle)
         {
             return "<a class=\"btn btn-sm btn-danger\" href=\"" + WebUtility.HtmlEncode(href) + "\" title=\"" + WebUtility.HtmlEncode(title) + "\">X</a>";
         }
@@ -222,7 +222,7 @@ namespace Sellerix.HtmlExtensions
         }
         
 
-        private static string Details(this string href, string name = "Details")
+        private static string Details(this string href, string name = DefaultDetailsName)
         {
             // A null name is replaced even though there is a default, because Actions passes the
             // name explicitly.
