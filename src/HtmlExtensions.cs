@@ -224,8 +224,8 @@ namespace Sellerix.HtmlExtensions
 
         private static string Details(this string href, string name = DefaultDetailsName)
         {
-            // A null name is replaced even though there is a default, because Actions passes the
-            // name explicitly.
+            // A null name is replaced even though there is a default, because ActionDetails hands
+            // on its caller's name, null included.
             if (name == null)
             {
                 name = DefaultDetailsName;
